@@ -1,0 +1,7 @@
+namespace TELNELIN.UI.ElementState.Core.Interfaces
+{
+    public interface IElementStateEnabled : IElementState
+    {
+    }
+
+}
