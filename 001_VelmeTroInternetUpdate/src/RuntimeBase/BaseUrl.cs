@@ -98,7 +98,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             return null;
         }
 
-        private static bool IsInsideDirectory(string fileName, string directory)
+        internal static bool IsInsideDirectory(string fileName, string directory)
         {
             // An empty directory is treated as the current working directory.
             string root = Path.GetFullPath(string.IsNullOrEmpty(directory) ? "." : directory);

@@ -38,6 +38,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             : base(url, localFiles, new BaseUrl(baseUrl, Tools.BaseUrl(url), null), fileCheckerDocument)
         {
             this.updatables = parseContext.Updatables;
+            if (baseUrl == null) parseContext.History.Add(url); // the first manifest, so an include cycle stops at it
             this.DownloadDocument(parseContext);
         }
         public Updatables Updatables
@@ -464,7 +465,8 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                         }
                     }
 
-            Parse(element.ChildNodes, context); // Recursion
+            if (element.Name != @"update-rules") // its rules are parsed together above
+                Parse(element.ChildNodes, context); // Recursion
 
             if (newInstallDef != null)
             {

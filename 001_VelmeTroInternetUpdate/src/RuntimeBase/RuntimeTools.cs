@@ -50,8 +50,9 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                 }
                 nextPosition++;
 
-                // A single '%' as the last character is dropped, not copied, because position is
-                // not moved past it.
+                // A single '%' as the last character is dropped, not copied: position is moved
+                // past it.
+                if (nextPosition >= path.Length) position = nextPosition;
                 if (nextPosition < path.Length)
                 {
                     int endPosition = path.IndexOf('%', nextPosition);

@@ -58,8 +58,9 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
             // remove multiple separators
             string[] splitted = localFileName.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
             // Collapsing repeated separators also drops a leading one, so "\\srv\x" becomes
-            // "srv\x"; BaseDir is not collapsed the same way, so such paths no longer match it.
+            // "srv\x"; BaseDir is collapsed the same way, so such paths still match it.
             localFileName = String.Join(Path.DirectorySeparatorChar + "", splitted);
+            string BaseDir = String.Join(Path.DirectorySeparatorChar + "", this.BaseDir.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries));
 
             // A plain prefix test: for BaseDir "C:\cache", "C:\cache2\a" also matches and gives
             // "2\a". Paths outside BaseDir give an empty string, which Add then rejects.
