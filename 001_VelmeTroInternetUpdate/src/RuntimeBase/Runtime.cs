@@ -17,7 +17,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
     {
         private static string _dataDirectory = "";
         public static string DataDirectory { set => _dataDirectory = value; get => _dataDirectory; }
-        private static string CacheDirectory => Path.Combine(_dataDirectory, "Cache");
+        internal static string CacheDirectory => Path.Combine(_dataDirectory, "Cache");
 
         private static Document _document = null!;
 

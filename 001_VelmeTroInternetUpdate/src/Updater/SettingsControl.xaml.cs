@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.ComponentModel;
 using TELNELIN.UI.Core.Controls;
-using TELNELIN.UI.Core.Extensions;
 using VelmeTro.InternetUpdate.RuntimeBase;
 
 namespace VelmeTro.InternetUpdate.Updater
@@ -77,6 +76,7 @@ namespace VelmeTro.InternetUpdate.Updater
         private void ButtonClearCache_Click(object sender, RoutedEventArgs e)
         {
             Runtime.ClearCache(null);
+            _cacheInfo.Update();
         }
 
         private void depracted_ButtonDefaultUrl_Click(object sender, RoutedEventArgs e)

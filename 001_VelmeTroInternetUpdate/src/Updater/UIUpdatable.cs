@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TELNELIN.UI.Core.Extensions;
 using VelmeTro.InternetUpdate.RuntimeBase;
 using VelmeTro.InternetUpdate.RuntimeBase.Registration;
 

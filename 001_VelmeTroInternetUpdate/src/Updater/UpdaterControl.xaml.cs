@@ -8,9 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Collections.ObjectModel;
 using VelmeTro.InternetUpdate.RuntimeBase;
-using VelmeTro.InternetUpdate.RuntimeBase.Runtime;
+using static VelmeTro.InternetUpdate.RuntimeBase.Runtime;
 using VelmeTro.InternetUpdate.RuntimeBase.Registration;
-using VelmeTro.InternetUpdate.RuntimeBase.Registration.RegistrationFile;
+using static VelmeTro.InternetUpdate.RuntimeBase.Registration.RegistrationFile;
 using VelmeTro.InternetUpdate.Updater.WpfTools;
 using System.IO;
 using TELNELIN.UI.Core.Controls;
@@ -995,6 +995,11 @@ namespace VelmeTro.InternetUpdate.Updater
         private void MenuUpdateSelectedItem_Click(object sender, RoutedEventArgs e)
         {
             this.CurrentOption = UpdateOption.UpdateSelected;
+        }
+
+        private void OptionUpdateNew_Click(object sender, RoutedEventArgs e)
+        {
+            this.CurrentOption = UpdateOption.UpdateNew;
         }
 
         private void MenuReinstallSelectedItem_Click(object sender, RoutedEventArgs e)
