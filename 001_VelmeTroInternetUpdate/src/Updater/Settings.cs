@@ -27,25 +27,10 @@ namespace VelmeTro.InternetUpdate.Updater
     }
 
     /// <summary>
-    /// The user's own update addresses and the one chosen of them.
+    /// The user's own update addresses and the one chosen of them, in Url.
     /// </summary>
-    public class MyUrls : MTNotificationBase
+    public class MyUrls : Settings
     {
-        private Url _url = Url.Empty;
-
-        public Url Url
-        {
-            get { return _url; }
-            set
-            {
-                if (!Equals(value, _url))
-                {
-                    _url = value;
-                    NotifyPropertyChanged("Url");
-                }
-            }
-        }
-
         public ObservableCollection<Url> Urls { get; } = new ObservableCollection<Url>();
 
         public bool IsDirty { get; set; }
