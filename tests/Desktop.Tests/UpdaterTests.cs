@@ -71,6 +71,10 @@ namespace Desktop.Tests
             myUrls.SelectUrl(" http://a/updates.xml ");
             Assert.Equal(2, myUrls.Urls.Count);
             Assert.Same(myUrls.Urls[0], myUrls.Url);
+            myUrls.SelectUrl("http://user:secret@c/updates.xml");
+            myUrls.SelectUrl("http://user@c/updates.xml");
+            Assert.Equal(3, myUrls.Urls.Count);
+            Assert.Same(myUrls.Urls[2], myUrls.Url);
             myUrls.SelectUrl("");
             Assert.Equal(Url.Empty, myUrls.Url);
             myUrls.SelectUrl("http://b/updates.xml");
@@ -79,7 +83,7 @@ namespace Desktop.Tests
             var read = new ObservableCollection<Url>();
             Url chosen = Configurations.ReadMyUrls(read);
 
-            Assert.Equal(new[] { "http://a/updates.xml", "http://b/updates.xml" }, read.Select(u => u.Value));
+            Assert.Equal(new[] { "http://a/updates.xml", "http://b/updates.xml", "http://user:secret@c/updates.xml" }, read.Select(u => u.Value));
             Assert.Same(read[1], chosen);
             Configurations.SaveMyUrls(Url.Empty, myUrls.UrlsToArray());
             Assert.Equal(Url.Empty, Configurations.ReadMyUrls(new List<Url>()));

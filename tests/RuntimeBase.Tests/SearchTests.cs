@@ -18,12 +18,13 @@ namespace RuntimeBase.Tests
                 "<caution names=\"app|helper\"/>" +
                 "<file name=\"bin/app.txt\" size=\"5\"/>" +
                 "</updatable></update-group>" +
-                "<updatable name=\"Plugin\" version=\"1.0\"><update-rule expands=\"App\"/></updatable>", out string folder);
+                "<updatable name=\"Plugin\" version=\"1.0\"><update-rule expands=\"App\"/></updatable>" +
+                "<updatable name=\"Opt\" version=\"1.0\" optional=\"yes\"><update-rules><update-rule min-version=\"1.0\"/></update-rules></updatable>", out string folder);
             TestData.Write(folder, "more.xml", "<updates><include name=\"updates.xml\"/><updatable name=\"Extra\" version=\"3\"/></updates>");
 
             var updatables = Runtime.SearchForUpdates(url, null);
 
-            Assert.Equal(new[] { "Extra", "App", "Plugin" }, updatables.Select(u => u.Name));
+            Assert.Equal(new[] { "Extra", "App", "Plugin", "Opt" }, updatables.Select(u => u.Name));
             var app = updatables[1];
             Assert.Equal("The App", app.DisplayName);
             Assert.Equal("Tools", ((Updatable)app).Group!.GroupName);
@@ -35,6 +36,8 @@ namespace RuntimeBase.Tests
             var plugin = updatables[2];
             Assert.Equal("App", plugin.ExpansionRules.ExpandsName);
             Assert.True(plugin.IsOptional);
+            Assert.True(updatables[3].IsOptional);
+            Assert.Equal("min. 1.0", updatables[3].Rules.RulesText);
         }
 
         [Theory]

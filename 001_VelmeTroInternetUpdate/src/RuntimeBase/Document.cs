@@ -197,14 +197,14 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                     if (expansionRule_ != null)
                     {
                         expansionRules_.Add(expansionRule_);
+                        expansionRules = expansionRules_.Fusion;
                     }
                     if (rule_ != null)
                     {
                         rules.Add(rule_);
+                        updateRules = rules.Fusion;
                     }
                 }
-                updateRules = rules.Fusion;
-                expansionRules = expansionRules_.Fusion;
 
             }
             else

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using VelmeTro.InternetUpdate.RuntimeBase;
+using VelmeTro.InternetUpdate.RuntimeBase.Registration;
 
 namespace VelmeTro.InternetUpdate.Updater
 {
@@ -25,6 +26,9 @@ namespace VelmeTro.InternetUpdate.Updater
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+            // The copy's self registration file names this installation, so the copy installs here.
+            Installation self = Array.Find(Runtime.SearchInstallations(), i => i.Name == Runtime.SelfUpdatableName);
+            File.WriteAllText(Path.Combine(copyFolder, Runtime.SelfUpdatableName + ".regupdater"), Installation.Render(self) + Environment.NewLine);
             return UAC.StartProcess(Path.Combine(copyFolder, Path.GetFileName(Assembly.GetEntryAssembly().Location)), args, elevated);
         }
     }

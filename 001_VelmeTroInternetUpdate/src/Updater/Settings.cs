@@ -36,8 +36,8 @@ namespace VelmeTro.InternetUpdate.Updater
         public bool IsDirty { get; set; }
 
         /// <summary>
-        /// Empty text selects Url.Empty; other text selects the listed address of that text, or a
-        /// new one added to the list.
+        /// Empty text selects Url.Empty; other text selects the listed address of that text or of
+        /// that shown text (without its password), or a new one added to the list.
         /// </summary>
         public void SelectUrl(string text)
         {
@@ -47,7 +47,7 @@ namespace VelmeTro.InternetUpdate.Updater
                 Url = Url.Empty;
                 return;
             }
-            Url url = Urls.FirstOrDefault(u => u.Value == text);
+            Url url = Urls.FirstOrDefault(u => u.Value == text) ?? Urls.FirstOrDefault(u => u.ToString() == text);
             if (url == null)
             {
                 Urls.Add(url = new Url(text));

@@ -369,6 +369,7 @@ namespace VelmeTro.InternetUpdate.Updater
                 {
                     this.FilterUpdatables(value);
                     this.SetValue(CurrentOptionProperty, value);
+                    if (_worker == null) this.Started = false;
                 }
             }
         }
@@ -1090,6 +1091,12 @@ namespace VelmeTro.InternetUpdate.Updater
 
         private void SetCollectionViewFilter(bool value)
         {
+            // The default view belongs to the calling thread, so the filter is set on the control's.
+            if (!this.Dispatcher.CheckAccess())
+            {
+                this.Dispatcher.Invoke(new System.Action(() => this.SetCollectionViewFilter(value)));
+                return;
+            }
             // Unless All is set, only rows with an installed version, an available version at
             // least as high, and a state below PreOld are shown.
             var collectionView = CollectionViewSource.GetDefaultView(this.Updatables);

@@ -15,7 +15,10 @@ namespace VelmeTro.InternetUpdate.Updater
         internal UpdaterMainWindow(UpdaterArgs args)
         {
             _args = args;
-            Settings.Url = args.Url ?? Configurations.DefaultUrl;
+            // The saved chosen address is used unless the command line names one other than the default.
+            Url chosen = Configurations.ReadMyUrls(new System.Collections.Generic.List<Url>());
+            Settings.Url = (args.Url == null || args.Url.Equals(Configurations.DefaultUrl)) && !chosen.IsEmpty
+                ? chosen : args.Url ?? Configurations.DefaultUrl;
             InitializeComponent();
             Settings.PropertyChanged += (s, e) => updaterControl.SearchForUpdates();
         }
