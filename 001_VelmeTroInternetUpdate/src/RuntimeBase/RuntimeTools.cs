@@ -52,7 +52,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
 
                 // A single '%' as the last character is dropped, not copied: position is moved
                 // past it.
-                if (nextPosition >= path.Length) position = nextPosition;
+                position = nextPosition;
                 if (nextPosition < path.Length)
                 {
                     int endPosition = path.IndexOf('%', nextPosition);

@@ -17,8 +17,9 @@ namespace VelmeTro.InternetUpdate.Updater
             _args = args;
             // The saved chosen address is used unless the command line names one other than the default.
             Url chosen = Configurations.ReadMyUrls(new System.Collections.Generic.List<Url>());
-            Settings.Url = (args.Url == null || args.Url.Equals(Configurations.DefaultUrl)) && !chosen.IsEmpty
-                ? chosen : args.Url ?? Configurations.DefaultUrl;
+            Url defaultUrl = Configurations.DefaultUrl;
+            Settings.Url = (args.Url == null || args.Url.Equals(defaultUrl)) && !chosen.IsEmpty
+                ? chosen : args.Url ?? defaultUrl;
             InitializeComponent();
             Settings.PropertyChanged += (s, e) => updaterControl.SearchForUpdates();
         }
