@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using VelmeTro.InternetUpdate.RuntimeBase;
+using VelmeTro.InternetUpdate.RuntimeBase.Registration;
 using Xunit;
 
 namespace RuntimeBase.Tests
@@ -74,6 +75,14 @@ namespace RuntimeBase.Tests
             Assert.True(updatable.Installable.Downloadable.IsDownloaded);
             File.WriteAllText(CachedFile("r.txt"), "xyzw");
             Assert.False(updatable.Installable.Downloadable.IsDownloaded);
+
+            // A sibling folder whose name starts with the cache folder's is not in the cache.
+            string file = Path.Combine(TestData.NewFolder(), "cache.updater"), cache = Path.GetDirectoryName(file)!;
+            var registration = new CacheRegistration(file);
+            registration.Add(new CacheRegistrationEntry(cache + "2/s.txt") { Key = "k" });
+            registration.Add(new CacheRegistrationEntry(cache + "/a/s.txt") { Key = "k" });
+            Assert.Null(registration.Find(cache + "2/s.txt"));
+            Assert.InRange(new CacheRegistration(file).Find(cache + "/a/s.txt").RegistrationTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using VelmeTro.InternetUpdate.RuntimeBase;
@@ -28,6 +29,7 @@ namespace RuntimeBase.Tests
 
             var installations = Read();
             Assert.Equal("1", installations.Single(i => i.Name == "Main").Version);
+            Assert.InRange(installations.Single(i => i.Name == "Main").RegistrationTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
             Assert.Equal("2", installations.Single(i => i.Name == "Other").Version);
             var self = installations.Single(i => i.Name == Runtime.SelfUpdatableName);
             Assert.Equal(Runtime.SelfVersionFallback, self.Version);

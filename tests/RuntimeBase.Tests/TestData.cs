@@ -18,6 +18,9 @@ namespace RuntimeBase.Tests
         [ModuleInitializer]
         internal static void SetDataDirectory()
         {
+            // A zone off UTC, so registration times are checked for their conversion.
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
             DataDirectory = NewFolder();
             Runtime.DataDirectory = DataDirectory;
         }

@@ -29,10 +29,11 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             this.name = name;
             if (this.name == null || this.name.Length < 1)
             {
-                // Without a given name, the hash of the url text is used, formatted as eight hex
-                // digits; string hash codes are not stable across runtimes, so the name may differ
-                // between runs.
-                this.name = url.GetHashCode().ToString("x8");
+                // Without a given name, a hash of the url text is used, formatted as eight hex
+                // digits; it is computed here, so the name stays the same between runs.
+                int hash = 0;
+                foreach (char c in url) hash = unchecked(hash * 31 + c);
+                this.name = hash.ToString("x8");
             }
 
             this.baseUrl = new Url(url);

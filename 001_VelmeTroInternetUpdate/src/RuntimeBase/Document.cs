@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 
 namespace VelmeTro.InternetUpdate.RuntimeBase
@@ -694,7 +695,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
 
         internal class MyFileInfo : IFileInfo
         {
-            private int _fileSize;
+            private long _fileSize;
             private DateTime _created;
             private DateTime _modified;
 
@@ -727,9 +728,9 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             public static MyFileInfo TryCreate(XmlElement element)
             {
                 MyFileInfo result = new MyFileInfo();
-                Int32.TryParse(XmlTools.GetAttribute(element, @"size"), out result._fileSize);
-                if (DateTime.TryParse(XmlTools.GetAttribute(element, @"created"), out result._created) &&
-                        DateTime.TryParse(XmlTools.GetAttribute(element, @"modified"), out result._modified))
+                Int64.TryParse(XmlTools.GetAttribute(element, @"size"), out result._fileSize);
+                if (DateTime.TryParse(XmlTools.GetAttribute(element, @"created"), null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result._created) &&
+                        DateTime.TryParse(XmlTools.GetAttribute(element, @"modified"), null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out result._modified))
                 {
                     return result;
                 }

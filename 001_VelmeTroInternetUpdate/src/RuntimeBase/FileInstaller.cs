@@ -204,9 +204,9 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                     processStartInfo.Arguments = _arguments;
                     // The installer runs synchronously; this call blocks until it exits, whatever
                     // its exit code.
-                    Process process = Process.Start(processStartInfo);
-                    if(process != null)
-                        process.WaitForExit();
+                    using (Process process = Process.Start(processStartInfo))
+                        if(process != null)
+                            process.WaitForExit();
                 }
                 
                 // Always returns false, even after the installer has run.

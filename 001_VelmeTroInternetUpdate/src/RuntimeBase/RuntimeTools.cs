@@ -247,6 +247,8 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                         }
                         result.Append('"');
                         result.Append(arg);
+                        // Trailing backslashes are doubled so they do not escape the closing quote.
+                        result.Append('\\', arg.Length - arg.TrimEnd('\\').Length);
                         result.Append('"');
                     }
                 }

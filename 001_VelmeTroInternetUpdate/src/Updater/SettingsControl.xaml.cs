@@ -153,7 +153,7 @@ namespace VelmeTro.InternetUpdate.Updater
                 _isTextBoxUrlChanging = false;
                 _myUrls.SelectUrl(this.textBoxUrl.Text);
             }
-            else if (e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Up && e.Key != Key.Down)
+            else if (e.Key != Key.Left && e.Key != Key.Right && e.Key != Key.Up && e.Key != Key.Down && e.Key != Key.Tab && (e.Key < Key.LeftShift || e.Key > Key.RightCtrl))
             {
                 _isTextBoxUrlChanging = true;
                 _myUrls.IsDirty = true;

@@ -97,7 +97,7 @@ namespace VelmeTro.InternetUpdate.Updater
 
             try
             {
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
                 return true;
             }
             catch (Win32Exception) {} // Capture non-elevated process runas/UAC failure

@@ -268,7 +268,7 @@ namespace VelmeTro.InternetUpdate.Updater
                 int equalsPos;
                 // Only the first character is checked for '/' or '-'; flag matching is by prefix,
                 // so "/AUTO" and "-Automatic" both set AUTOMATIC.
-                if (arg.IndexOfAny("/-".ToCharArray(), 0, 1) == 0)
+                if (arg.Length > 0 && arg.IndexOfAny("/-".ToCharArray(), 0, 1) == 0)
                 {
                     string flag = arg.Substring(1).ToUpper().Trim();
                     if (flag.StartsWith(@"AUTO"))

@@ -412,7 +412,8 @@ namespace VelmeTro.InternetUpdate.Updater
         private void FilterUpdatables(UpdateOption option, IList<UIUpdatable> selectedUpdatables)
         {
             // _currentUpdatables is cleared and refilled in place because the download and install
-            // workers read it through CurrentUpdatables.
+            // workers read it through CurrentUpdatables; while one runs it is left alone.
+            if (_worker != null) return;
             List<UIUpdatable> filtered = this._currentUpdatables;
             filtered.Clear();
             IList<UIUpdatable> uiUps = (option == UpdateOption.UpdateSelected) ? _selectedUpdatables : Updatables;
@@ -449,6 +450,7 @@ namespace VelmeTro.InternetUpdate.Updater
             {
                 _isUrlChanged = false;
                 this._mapUpdatables.Clear();
+                this._selectedUpdatables.Clear();
                 if (this.Updatables.Count > 0)
                 {
                     this.Updatables.Clear();

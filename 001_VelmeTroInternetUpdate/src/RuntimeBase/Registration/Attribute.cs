@@ -137,7 +137,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
         {
             SkipWhites(text, ref index);
 
-            if ( IsComment(text, index) )
+            if ( index >= text.Length || IsComment(text, index) )
             {
                 index = text.Length;
                 return null;

@@ -62,9 +62,9 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
             localFileName = String.Join(Path.DirectorySeparatorChar + "", splitted);
             string BaseDir = String.Join(Path.DirectorySeparatorChar + "", this.BaseDir.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries));
 
-            // A plain prefix test: for BaseDir "C:\cache", "C:\cache2\a" also matches and gives
-            // "2\a". Paths outside BaseDir give an empty string, which Add then rejects.
-            if (localFileName.IndexOf(BaseDir) == 0)
+            // BaseDir must be followed by a separator, so "C:\cache2\a" is not under "C:\cache".
+            // Paths outside BaseDir give an empty string, which Add then rejects.
+            if (localFileName.IndexOf(BaseDir) == 0 && (BaseDir.Length == 0 || localFileName.Length == BaseDir.Length || IsFilePathSeparatorChar(localFileName[BaseDir.Length])))
             {
                 int ix = BaseDir.Length;
                 if (localFileName.Length > ix)

@@ -36,7 +36,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
 
                 // Names are matched case-insensitively, so "File", "file" and "FILE" all set the
                 // same property; unknown names are skipped without error.
-                switch (attribute.AttributeName.ToLower())
+                switch (attribute.AttributeName.ToLowerInvariant())
                 {
                     case "file":
                         File = attribute.AttributeValue;
@@ -83,14 +83,14 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
 
         public static string Render(CacheRegistrationEntry This)
         {
-            // The "u" format writes a sortable universal time such as "2020-01-02 03:04:05Z",
-            // which DateTime.TryParse reads back when the entry is loaded.
+            // The "u" format writes the time, converted to universal time, as "2020-01-02 03:04:05Z",
+            // which DateTime.TryParse reads back as local time when the entry is loaded.
             if (This != null)
                 return Attributes.Render(new Attribute[] 
 											{ new Attribute("File", This.File), 
 											  new Attribute("Size", This.FileSize.ToString()), 
 											  new Attribute("Key", This.Key),
-											  new Attribute("RegistrationTime", This.RegistrationTime.ToString("u")) }
+											  new Attribute("RegistrationTime", This.RegistrationTime.ToUniversalTime().ToString("u")) }
 											);
 
             return null;
