@@ -16,6 +16,10 @@ namespace Desktop.Tests
             stack.AddAction(() => thread = Thread.CurrentThread.ManagedThreadId);
             Assert.Equal(Thread.CurrentThread.ManagedThreadId, thread);
             Assert.False(stack.PendingActions);
+            // A throwing action does not keep the stack busy.
+            Assert.Throws<InvalidOperationException>(() => stack.AddAction(() => throw new InvalidOperationException()));
+            stack.AddAction(() => thread = 0);
+            Assert.Equal(0, thread);
         }
 
         [Theory]

@@ -20,10 +20,9 @@ namespace TELNELIN.UI.ElementState.Core.Common
             add
             {
                 valueChanged += value;
-                // Update calls every subscriber, so earlier handlers run again on each new
-                // subscription.
+                // Only the new subscriber gets the initial call.
                 if (InitialUpdate)
-                    Update(Sender, new EventArgs());
+                    value(Sender, new EventArgs());
             }
             remove { valueChanged -= value; }
         }

@@ -47,13 +47,9 @@ namespace TELNELIN.UI.ElementState.Core.Common
             descriptor = DependencyPropertyDescriptor.FromProperty(property, instance.GetType());
             DependencyPropertyChangedEvent dpce = new DependencyPropertyChangedEvent(instance) { InitialUpdate = initalUpdate };
 
+            // Update itself is the handler, so instance.UnRegisterDP(property, dpce.Update) removes it.
             if(descriptor != null)
-                descriptor.AddValueChanged(instance, 
-                    (sender, args) => 
-                    { 
-                        if (dpce != null)
-                            dpce.Update(instance, args); 
-                    });
+                descriptor.AddValueChanged(instance, dpce.Update);
 
             return dpce;
         }

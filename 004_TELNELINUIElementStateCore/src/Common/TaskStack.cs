@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 
@@ -91,6 +92,7 @@ namespace TELNELIN.UI.ElementState.Core.Common
         /// the pending actions are processed on its ticks.
         /// </summary>
         /// <param name="action"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddAction(Action action)
         {
             ActionStack.Add(action);
@@ -104,6 +106,7 @@ namespace TELNELIN.UI.ElementState.Core.Common
                 Timer.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void ExecuteAction()
         {
             Action action = null;
@@ -134,15 +137,19 @@ namespace TELNELIN.UI.ElementState.Core.Common
                     _TaskAction = Task.Factory.StartNew(action)
                         .ContinueWith(o =>
                         {
-                            RunningAction = false;
-                            // With no active timer, the continuation drains the queue itself.
-                            if (!TimerActive)
-                                ExecuteAction();
+                            // Locked like AddAction, so no action starts between these two steps.
+                            lock (this)
+                            {
+                                RunningAction = false;
+                                // With no active timer, the continuation drains the queue itself.
+                                if (!TimerActive)
+                                    ExecuteAction();
+                            }
                         });
                 else
                 {
-                    action.Invoke();
-                    RunningAction = false;
+                    try { action.Invoke(); }
+                    finally { RunningAction = false; }
                 }
             }
         }
