@@ -76,10 +76,9 @@ namespace RuntimeBase.Tests
             File.WriteAllText(CachedFile("r.txt"), "xyzw");
             Assert.False(updatable.Installable.Downloadable.IsDownloaded);
 
-            // The registration time reads back as it was written.
-            string file = Path.Combine(TestData.NewFolder(), "cache.updater"), cache = Path.GetDirectoryName(file)!;
-            new CacheRegistration(file).Add(new CacheRegistrationEntry(cache + "/a/s.txt") { Key = "k" });
-            Assert.InRange(new CacheRegistration(file).Find(cache + "/a/s.txt").RegistrationTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
+            // The download's registration time reads back as it was written.
+            var registration = new CacheRegistration(Path.Combine(TestData.DataDirectory, "Cache", "cache.updater"));
+            Assert.InRange(registration.Find(CachedFile("r.txt")).RegistrationTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         }
 
         [Fact]
