@@ -69,9 +69,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
 
         public bool IsParent(Url url)
         {
-            
-            bool match= url.Value.StartsWith(baseUrl.Value);
-            return match;
+            return url.Value.StartsWith(baseUrl.Value);
         }
 
         public string GetLocalFileName(Url url)

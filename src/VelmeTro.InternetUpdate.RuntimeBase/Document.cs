@@ -187,22 +187,22 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             if (element != null && element.Name == @"update-rules")
             {
                 UpdateRules rules = new UpdateRules();
-                UpdateRules expansionRules_ = new UpdateRules();
+                UpdateRules expansions = new UpdateRules();
 
                 foreach (object obj in element.ChildNodes)
                 {
                     XmlElement xmlElement = obj as XmlElement;
-                    IUpdateRules rule_ = null;
-                    IUpdateRules expansionRule_ = null;
-                    Document.TryParseUpdateRules(xmlElement, context, ref rule_, ref expansionRule_);
-                    if (expansionRule_ != null)
+                    IUpdateRules childRule = null;
+                    IUpdateRules childExpansionRule = null;
+                    Document.TryParseUpdateRules(xmlElement, context, ref childRule, ref childExpansionRule);
+                    if (childExpansionRule != null)
                     {
-                        expansionRules_.Add(expansionRule_);
-                        expansionRules = expansionRules_.Fusion;
+                        expansions.Add(childExpansionRule);
+                        expansionRules = expansions.Fusion;
                     }
-                    if (rule_ != null)
+                    if (childRule != null)
                     {
-                        rules.Add(rule_);
+                        rules.Add(childRule);
                         updateRules = rules.Fusion;
                     }
                 }
@@ -335,11 +335,11 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
 
                 if (installType != "delete")
                 {
-                    return new DownloadableFile(fileUrl, this.localFiles, baseUrl, fileChecker) { FileInfo = fileInfo } as IDownloadableFile;
+                    return new DownloadableFile(fileUrl, this.localFiles, baseUrl, fileChecker) { FileInfo = fileInfo };
                 }
                 else
                 {
-                    return new DeletetableDownloadableFile(fileUrl, this.localFiles, baseUrl) as IDownloadableFile;
+                    return new DeletableDownloadableFile(fileUrl, this.localFiles, baseUrl);
                 }
             }
             return null;
@@ -493,10 +493,6 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             }
 
         }
-        internal static void Test()
-        {
-        }
-
         private class History
         {
             private HashSet<Url> urls;
@@ -522,7 +518,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
             private Updatables updatables;
             private IUpdateObserver observer;
             private Stack<InstallDef> stackInstallDefs;
-            private Stack<IUpdateGroup> strackGroups;
+            private Stack<IUpdateGroup> stackGroups;
             private List<Document> documents;
 
 
@@ -542,7 +538,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                 });
                 this.observer = observer;
                 this.stackInstallDefs = new Stack<InstallDef>();
-                this.strackGroups = new Stack<IUpdateGroup>();
+                this.stackGroups = new Stack<IUpdateGroup>();
                 this.documents = documents;
             }
 
@@ -671,18 +667,18 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
 
             public void PushGroup(IUpdateGroup group)
             {
-                this.strackGroups.Push(group);
+                this.stackGroups.Push(group);
             }
             public void PopGroup()
             {
-                this.strackGroups.Pop();
+                this.stackGroups.Pop();
             }
             public IUpdateGroup CurrentGroup
             {
                 get
                 {
-                    if (this.strackGroups.Count <= 0) return null;
-                    return this.strackGroups.Peek();
+                    if (this.stackGroups.Count <= 0) return null;
+                    return this.stackGroups.Peek();
                 }
             }
 

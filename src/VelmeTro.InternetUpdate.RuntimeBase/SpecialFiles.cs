@@ -3,11 +3,11 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
     /// <summary>
     /// A file that install type "delete" removes: there is nothing to fetch.
     /// </summary>
-    internal class DeletetableDownloadableFile : DownloadableBase, IDownloadableFile
+    internal class DeletableDownloadableFile : DownloadableBase, IDownloadableFile
     {
         private readonly Url url;
 
-        public DeletetableDownloadableFile(Url url, LocalFiles localFiles, BaseUrl baseUrl)
+        public DeletableDownloadableFile(Url url, LocalFiles localFiles, BaseUrl baseUrl)
             : base(localFiles, baseUrl)
         {
             this.url = url;

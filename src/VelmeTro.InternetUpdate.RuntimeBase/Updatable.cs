@@ -38,8 +38,7 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
         /// </summary>
         internal void MarkInstalled(string localTargetDir)
         {
-            var regUpdater = Runtime.RegistrationFile;
-            regUpdater.Add(new Registration.Installation(Name) {
+            Runtime.RegistrationFile.Add(new Registration.Installation(Name) {
                 Version = Version,
                 InstallationFolders = new string[] { localTargetDir }
             });

@@ -45,13 +45,11 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
         {
             if (arr0 == null || arr0.Length == 0)
             {
-                int[] arr = new int[] { 0 };
-                arr0 = arr;
+                arr0 = new int[] { 0 };
             }
             if (arr1 == null || arr1.Length == 0)
             {
-                int[] arr = new int[] { 0 };
-                arr1 = arr;
+                arr1 = new int[] { 0 };
             }
 
             // Missing trailing parts count as 0, so "1.2" equals "1.2.0", and an empty version

@@ -31,12 +31,8 @@ namespace VelmeTro.InternetUpdate.RuntimeBase
                     {
                         result += "\r\n";
                     }
-                    // This always holds; a null entry in the array just adds nothing after the
-                    // separator.
-                    if (texts != null)
-                    {
-                        result += text;
-                    }
+                    // A null entry just adds nothing after the separator.
+                    result += text;
                 }
             }
             return result;

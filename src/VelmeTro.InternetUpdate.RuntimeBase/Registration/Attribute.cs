@@ -35,24 +35,24 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
         /// Writes name:"v1","v2" with backslashes and quotes escaped. No values gives "name:"
         /// alone.
         /// </summary>
-        public static string? Render(Attribute? This)
+        public static string? Render(Attribute? attribute)
         {
-            if (This != null)
+            if (attribute != null)
             {
                 string valueList = string.Empty;
-                if (This.values != null)
+                if (attribute.values != null)
                 {
-                    for (int i = 0; i < This.values.Length; i++)
+                    for (int i = 0; i < attribute.values.Length; i++)
                     {
                         if (i > 0)
                         {
                             valueList += ",";
                         }
-                        valueList += "\"" + Escaped(This.values[i]) + "\"";
+                        valueList += "\"" + Escaped(attribute.values[i]) + "\"";
                     }
                 }
 
-                return This.name + ":" + valueList;
+                return attribute.name + ":" + valueList;
             }
             return null;
         }

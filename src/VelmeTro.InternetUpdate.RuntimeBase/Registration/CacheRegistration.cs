@@ -60,13 +60,13 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
             // Collapsing repeated separators also drops a leading one, so "\\srv\x" becomes
             // "srv\x"; BaseDir is collapsed the same way, so such paths still match it.
             localFileName = String.Join(Path.DirectorySeparatorChar + "", splitted);
-            string BaseDir = String.Join(Path.DirectorySeparatorChar + "", this.BaseDir.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries));
+            string baseDir = String.Join(Path.DirectorySeparatorChar + "", this.BaseDir.Split(new Char[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries));
 
             // BaseDir must be followed by a separator, so "C:\cache2\a" is not under "C:\cache".
             // Paths outside BaseDir give an empty string, which Add then rejects.
-            if (localFileName.IndexOf(BaseDir) == 0 && (BaseDir.Length == 0 || localFileName.Length == BaseDir.Length || IsFilePathSeparatorChar(localFileName[BaseDir.Length])))
+            if (localFileName.IndexOf(baseDir) == 0 && (baseDir.Length == 0 || localFileName.Length == baseDir.Length || IsFilePathSeparatorChar(localFileName[baseDir.Length])))
             {
-                int ix = BaseDir.Length;
+                int ix = baseDir.Length;
                 if (localFileName.Length > ix)
                 {
                     // Skips the separator after the base dir, so "C:\cache\a\b.zip" gives

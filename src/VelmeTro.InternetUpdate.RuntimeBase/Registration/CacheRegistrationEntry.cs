@@ -81,16 +81,16 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
             return entry;
         }
 
-        public static string Render(CacheRegistrationEntry This)
+        public static string Render(CacheRegistrationEntry entry)
         {
             // The "u" format writes the time, converted to universal time, as "2020-01-02 03:04:05Z",
             // which DateTime.TryParse reads back as local time when the entry is loaded.
-            if (This != null)
+            if (entry != null)
                 return Attributes.Render(new Attribute[] 
-											{ new Attribute("File", This.File), 
-											  new Attribute("Size", This.FileSize.ToString()), 
-											  new Attribute("Key", This.Key),
-											  new Attribute("RegistrationTime", This.RegistrationTime.ToUniversalTime().ToString("u")) }
+											{ new Attribute("File", entry.File), 
+											  new Attribute("Size", entry.FileSize.ToString()), 
+											  new Attribute("Key", entry.Key),
+											  new Attribute("RegistrationTime", entry.RegistrationTime.ToUniversalTime().ToString("u")) }
 											);
 
             return null;

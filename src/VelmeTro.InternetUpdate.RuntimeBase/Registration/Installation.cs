@@ -88,18 +88,18 @@ namespace VelmeTro.InternetUpdate.RuntimeBase.Registration
             return null;
         }
 
-        public static string? Render(Installation? This)
+        public static string? Render(Installation? installation)
         {
-            if (This != null)
+            if (installation != null)
             {
                 return Attributes.Render(
                     new Attribute?[] {
-                        new Attribute("Name", This.Name),
-                        new Attribute("Version", This.Version),
-                        new Attribute("InstallationFolders", This.InstallationFolders),
-                        new Attribute("RegistrationTime", This.RegistrationTime.ToUniversalTime().ToString("u")),
-                        new Attribute("Registrar", This.Registrar),
-                        This.Deleted ? new Attribute("Deleted", "true") : null
+                        new Attribute("Name", installation.Name),
+                        new Attribute("Version", installation.Version),
+                        new Attribute("InstallationFolders", installation.InstallationFolders),
+                        new Attribute("RegistrationTime", installation.RegistrationTime.ToUniversalTime().ToString("u")),
+                        new Attribute("Registrar", installation.Registrar),
+                        installation.Deleted ? new Attribute("Deleted", "true") : null
                     }
                 );
             }
