@@ -36,7 +36,6 @@ namespace VelmeTro.InternetUpdate.Updater
                     if (!isText)
                         return;
 
-                    var text = e.SourceDataObject.GetData(DataFormats.UnicodeText) as string;
                     _isTextBoxUrlChanging = true;
                     _myUrls.IsDirty = true;
                 });
@@ -79,7 +78,7 @@ namespace VelmeTro.InternetUpdate.Updater
             _cacheInfo.Update();
         }
 
-        private void depracted_ButtonDefaultUrl_Click(object sender, RoutedEventArgs e)
+        private void deprecated_ButtonDefaultUrl_Click(object sender, RoutedEventArgs e)
         {
             var settings = UpdaterMainWindow.GetSettings(this);
             if (settings != null)

@@ -17,7 +17,7 @@ using TELNELIN.UI.Core.Controls;
 
 namespace VelmeTro.InternetUpdate.Updater
 {
-    public partial class UpdaterControl : TELNELIN.UI.Core.Controls.LMSUserControl
+    public partial class UpdaterControl : LMSUserControl
     {
         /// <summary>
         /// underlying structure
