@@ -248,7 +248,7 @@ namespace VelmeTro.InternetUpdate.Updater
                 // While in an Except state, values from Have up to Except are shifted by Except,
                 // so Have becomes Except + Have and the exception marker survives. This relies on
                 // the enum order.
-                if ((int)value >= (int)UpdatableState.Have && (int)value < (int)UpdatableState.Except && (int)_currentState >= (int)UpdatableState.Except)
+                if (value >= UpdatableState.Have && value < UpdatableState.Except && _currentState >= UpdatableState.Except)
                     // modify UpdatableState.Have, UpdatableState.New to UpdatableState.ExceptHave and UpdatableState.ExceptNew
                     val = UpdatableState.Except + (int)value;
 
